@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using BepInEx.Logging;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace SodRelaciones
 {

@@ -4,6 +4,16 @@ using static StatusController;
 
 namespace SodRelaciones
 {
+    /// <summary>
+    /// What the citizen knows of who the detective is.
+    /// </summary>
+    public enum IdentityGiven { Unknown, RealName, Alias, Refused }
+
+    /// <summary>
+    /// What a rumour is about. Stored as its number in the sidecar.
+    /// </summary>
+    public enum GossipKind { Scream, Gunshot, CoupleNoise, NightVisitor, LateArrival, Suspicious }
+
     public class Alias
     {
         public string Name { get; set; }

@@ -63,16 +63,30 @@ public static class Reports
     /// In-game: crime list as readable text.
     /// </summary>
     public static string CrimeList(IEnumerable<StatusController.CrimeType> crimes)
-        => string.Join(", ", System.Linq.Enumerable.Select(crimes, c => Texts.Get("crime_" + c)));
+        => string.Join(", ", System.Linq.Enumerable.Select(crimes, c => Texts.Get(CrimeKey(c))));
+
+    /// <summary>
+    /// In-game: the Texts key of each game crime.
+    /// </summary>
+    private static string CrimeKey(StatusController.CrimeType crime) => crime switch
+    {
+        StatusController.CrimeType.Trespass => "crime_trespassing",
+        StatusController.CrimeType.Damage => "crime_vandalism",
+        StatusController.CrimeType.TrafficViolation => "crime_traffic",
+        StatusController.CrimeType.Robbery => "crime_theft",
+        StatusController.CrimeType.Assault => "crime_assault",
+        _ => "crime_murder",
+    };
 
     /// <summary>
     /// In-game: all crimes as readable text — the game's ones first, then the added ones.
     /// </summary>
     public static string Describe(Report r)
     {
-        // Both lists are looked up under "crime_" plus the name, so ExtraCrimes must not be null.
+        // Game crimes are looked up by CrimeKey and added ones under "crime_" plus the name, so
+        // ExtraCrimes must not be null.
         IEnumerable<string> items = System.Linq.Enumerable.Concat(
-            System.Linq.Enumerable.Select(r.Crimes, c => Texts.Get("crime_" + c)),
+            System.Linq.Enumerable.Select(r.Crimes, c => Texts.Get(CrimeKey(c))),
             System.Linq.Enumerable.Select(r.ExtraCrimes, k => Texts.Get("crime_" + k)));
         return string.Join(", ", items);
     }
