@@ -149,6 +149,7 @@ public static class Program
                 if (!ic.dialogMode || n < 1 || n > Shown.Count) throw new ArgumentException("no option " + a[1]);
                 var success = DialogController.Instance.ExecuteDialog(Shown[n - 1], ic.talkingTo);
                 Console.WriteLine(success ? "(success)" : "(no success)");
+                if (ic.dialogMode && !ic.endAfterSpeech) Options();
                 break;
             case "bye":
                 ic.SetDialog(false, null);

@@ -43,10 +43,11 @@ public static class Host
     public static string Settings(bool log = true, bool panel = false, bool keys = false, string extra = "") =>
         $"[Depuración]\nLogDetallado = {log}\nPanelConfianza = {panel}\nTeclasDePrueba = {keys}\n{extra}";
 
-    /// <summary>The lines printed after the echo of the given command (up to the next command).</summary>
-    public static string After(string output, string command)
+    /// <summary>The lines printed after the nth echo of the given command (up to the next command).</summary>
+    public static string After(string output, string command, int nth = 1)
     {
-        int i = output.IndexOf("> " + command + "\n", StringComparison.Ordinal);
+        int i = -1;
+        for (int k = 0; k < nth; k++) i = output.IndexOf("> " + command + "\n", i + 1, StringComparison.Ordinal);
         Assert.True(i >= 0, "no command " + command + " in:\n" + output);
         var rest = output[(i + command.Length + 3)..];
         int next = rest.IndexOf("\n> ", StringComparison.Ordinal);
