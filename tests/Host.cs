@@ -49,8 +49,8 @@ public static class Host
         int i = -1;
         for (int k = 0; k < nth; k++) i = output.IndexOf("> " + command + "\n", i + 1, StringComparison.Ordinal);
         Assert.True(i >= 0, "no command " + command + " in:\n" + output);
-        var rest = output[(i + command.Length + 3)..];
+        var rest = "\n" + output[(i + command.Length + 3)..];
         int next = rest.IndexOf("\n> ", StringComparison.Ordinal);
-        return next < 0 ? rest : rest[..(next + 1)];
+        return (next < 0 ? rest : rest[..(next + 1)])[1..];
     }
 }
