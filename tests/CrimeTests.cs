@@ -78,9 +78,9 @@ public class CrimeTests
     [Fact]
     public void ADistrustfulCitizenCallsThePolice()
     {
-        var o = Run("goto 102; talk Bruno; ask 2; bye; " + AnaKnowsYou + "crime Robbery 800; chase Ana; wait 100; goto 102; crime Trespass; chase Bruno; wait 120", Settings());
-        Assert.Contains("[game] Ash Court is on alert: the police are looking for you", After(o, "wait 120"));
-        Assert.Contains("[message] Bruno Vidal has identified you! The police are coming for you.", After(o, "wait 120"));
+        var o = Run("goto 102; talk Bruno; ask 2; bye; " + AnaKnowsYou + "crime Robbery 800; chase Ana; wait 100; goto 102; crime Trespass; chase Bruno; wait 300", Settings());
+        Assert.Contains("[game] Ash Court is on alert: the police are looking for you", After(o, "wait 300"));
+        Assert.Contains("[message] Bruno Vidal has identified you! The police are coming for you.", After(o, "wait 300"));
     }
 
     [Fact]

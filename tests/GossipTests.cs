@@ -26,6 +26,8 @@ public class GossipTests
         Assert.Equal("", After(o, "hear Kim gunshot ElmStreet Diego", 2));
         Assert.Equal("", After(o, "hear Elena scream 202"));
         Assert.Contains("Cotilleo: Ana Ortega ha visto a Diego Ruiz en pleno asesinato", After(o, "sight Ana Diego run"));
+        // The Vidals heard through the wall or the ceiling over two nights.
+        Assert.Matches(@"Cotilleo: \d vecinos han oído a la pareja de Apartment 1B", Run("time 23; wait 420; time 23; wait 420", Settings(), seed: 2));
     }
 
     [Fact]
