@@ -96,12 +96,14 @@ public class GossipTests
     [Fact]
     public void LettersAndDiariesShowInTheMessageThreadsAndSurviveATextReload()
     {
-        var o = Run("wait 4320; messages Bruno; messages Luis; lang English; messages Bruno; wait 5; messages Bruno; " + Night + "messages Ana", Settings());
+        var o = Run("wait 4320; messages Bruno; messages Luis; lang English; messages Bruno; wait 5; messages Bruno; " + Night + "messages Ana; die Carla Diego; wait 61", Settings());
         var letters = After(o, "messages Bruno");
         Assert.Contains("  Ana Ortega -> Bruno Vidal (16:00)\n    Complaint\n    Bruno: Please keep the noise down at night.", letters);
         Assert.Contains("  Felix Mora -> Luis Gil (13:00)\n    Complaint\n", After(o, "messages Luis"));
         Assert.Contains("\n    sodrel_mail_", After(o, "messages Bruno", 2));
         Assert.Equal(letters, After(o, "messages Bruno", 3));
         Assert.Contains("  Ana Ortega -> Ana Ortega (23:00)\n    Diary — Day 4, 23:00\n", After(o, "messages Ana"));
+        // Once a death is linked to what she wrote, the diary gets one more line.
+        Assert.Contains("«Diary — Day 5, 03:58» They found Carla Vidal dead.", After(o, "wait 61"));
     }
 }
