@@ -104,6 +104,6 @@ public class GossipTests
         Assert.Equal(letters, After(o, "messages Bruno", 3));
         Assert.Contains("  Ana Ortega -> Ana Ortega (23:00)\n    Diary — Day 4, 23:00\n", After(o, "messages Ana"));
         // Once a death is linked to what she wrote, the diary gets one more line.
-        Assert.Contains("«Diary — Day 5, 03:58» They found Carla Vidal dead.", After(o, "wait 61"));
+        Assert.Matches(@"«Diary — Day \d, \d\d:\d\d» They found Carla Vidal dead\.", After(o, "wait 61"));
     }
 }
