@@ -108,11 +108,12 @@ public class ConversationTests
     [Fact]
     public void ANameClashBurnsTheAliasAndTheWitnessReportsOnceTheNameIsKnown()
     {
-        var o = Run("goto 102; talk Bruno; ask 3; bye; crime Robbery 300; chase Bruno; talk Carla; ask 2; bye; wait 30", Settings());
+        var o = Run("goto 102; talk Bruno; ask 3; bye; crime Robbery 300; chase Bruno; talk Carla; ask 2; bye; wait 30; key F8", Settings());
         var clash = After(o, "ask 2");
         Assert.Contains("Carla Vidal: Really? You told Bruno Vidal your name was Bruno Mora. I don't know what you're up to.", clash);
         Assert.Contains("[message] Bruno Vidal now knows you lied about your name.", clash);
         Assert.Contains("[message] Bruno Vidal has reported you to the police for: theft. Pending fine: $150", After(o, "wait 30"));
+        Assert.DoesNotContain("Bruno Mora", After(o, "key F8"));
     }
 
     [Fact]
