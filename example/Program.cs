@@ -21,6 +21,8 @@ public static class Program
     private static string _cityPath;
     private static readonly Dictionary<string, NewGameLocation> Places = new();
     private static readonly List<EvidenceWitness.DialogOption> Shown = new();
+    /// <summary>The case trays' preset: a game asset, the same object in every game.</summary>
+    private static readonly InteractablePreset TrayPreset = new() { name = "CaseTray", specialCaseFlag = InteractablePreset.SpecialCase.tray };
 
     public static void Main(string[] args)
     {
@@ -526,9 +528,8 @@ public static class Program
             GroupsController.Instance.groups.Add(group);
         }
 
-        var trayPreset = new InteractablePreset { name = "CaseTray", specialCaseFlag = InteractablePreset.SpecialCase.tray };
-        trayPreset.actions.Add(new InteractablePreset.InteractionAction { interactionName = "Inspect" });
+        if (TrayPreset.actions.Count == 0) TrayPreset.actions.Add(new InteractablePreset.InteractionAction { interactionName = "Inspect" });
         foreach (var t in json["trays"].AsArray())
-            CityData.Instance.caseTrays.Add(new Interactable { name = (string)t, preset = trayPreset });
+            CityData.Instance.caseTrays.Add(new Interactable { name = (string)t, preset = TrayPreset });
     }
 }

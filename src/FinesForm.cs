@@ -50,7 +50,6 @@ public static partial class FinesForm
     // La acción del formulario en el preset de la bandeja; su texto sale de ui.interaction.
     private static void AddAction(InteractablePreset preset)
     {
-        if (preset.actions.Exists(a => a.interactionName == ActionName)) return;
         preset.actions.Add(new InteractablePreset.InteractionAction { interactionName = ActionName });
     }
 

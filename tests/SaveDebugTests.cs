@@ -13,13 +13,15 @@ public class SaveDebugTests
     public void TheStateIsSavedBesideTheGameAndComesBackOnLoadOnly()
     {
         var dir = Directory.CreateTempSubdirectory("sodrel").FullName;
-        var o = Run(Night + "goto 101; talk Ana; ask 2; bye; save slot1.sav; new; talk Ana; bye; messages Ana; load slot1.sav; talk Ana; bye; wait 5; messages Ana",
-            Settings(), dir: dir);
-        Assert.Contains("Guardadas 1 relaciones y 0 denuncias en slot1.sodrel.json", After(o, "save slot1.sav"));
+        var o = Run(Night + "goto 101; talk Ana; ask 2; bye; crime Trespass; chase Ana; wait 100; save slot1.sav; new; talk Ana; bye; messages Ana; tray; " +
+                    "load slot1.sav; talk Ana; bye; wait 5; messages Ana; tray", Settings(), dir: dir);
+        Assert.Matches(@"Guardadas \d+ relaciones y 1 denuncias en slot1.sodrel.json", After(o, "save slot1.sav"));
         Assert.Contains("\"Identity\":1", File.ReadAllText(Path.Combine(dir, "slot1.sodrel.json")));
         Assert.Contains("Ana Ortega: And who are you?", After(o, "talk Ana", 2));
         Assert.Contains("[messages] Ana Ortega: 0", After(o, "messages Ana"));
-        Assert.Contains("Cargadas 1 relaciones y 0 denuncias de", After(o, "load slot1.sav"));
+        Assert.Equal("[tray] Inspect\n[game] you use Case tray: Inspect\n", After(o, "tray"));
+        Assert.Matches(@"Cargadas \d+ relaciones y 1 denuncias de", After(o, "load slot1.sav"));
+        Assert.Contains("  • Ana Ortega: trespassing (Ash Court 1A) — $50", After(o, "tray", 2));
         Assert.DoesNotContain("who are you", After(o, "talk Ana", 3));
         Assert.Contains("[messages] Ana Ortega: 1\n  Ana Ortega -> Ana Ortega (23:00)\n    Diary — Day 1, 23:00", After(o, "messages Ana", 2));
 
