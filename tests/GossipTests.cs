@@ -61,12 +61,15 @@ public class GossipTests
     public void ARetoldRumourNamesItsSourceWhoConfirmsIt()
     {
         var o = Run("wait 1; time 23; move Ana 150; move Diego ElmStreet; move Diego 102; move Ana 101; " + Spread +
-                    "goto 250; talk Elena; ask 2; ask 1; ask 1; ask 2; move Diego 201; talk Diego; ask 2; options", Settings(keys: true));
+                    "goto 250; talk Elena; ask 2; ask 1; ask 1; ask 2; move Diego 201; talk Diego; ask 2; options; ask 2", Settings(keys: true));
         Assert.Contains("Elena Soto: Diego Ruiz says that last night, in the small hours, there was screaming in apartment Apartment 1A.", After(o, "ask 1", 2));
         var details = After(o, "ask 2", 2);
         Assert.Contains("Elena Soto: I didn't see it, Diego Ruiz, from Apartment 2A told me. Ask them.", details);
         Assert.Contains("[window] Diego Ruiz", details);
-        Assert.Contains("Elena Soto says you told them something. Is that true?", After(o, "options"));
+        Assert.Contains("  2. Elena Soto says you told them something. Is that true?", After(o, "options"));
+        var verified = After(o, "ask 2", 4);
+        Assert.Contains("Diego Ruiz: Yes, I told Elena Soto. And it's true.\nDiego Ruiz: Bruno Vidal says that last night", verified);
+        Assert.DoesNotContain("says you told them something", verified);
     }
 
     [Fact]
