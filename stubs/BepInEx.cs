@@ -13,15 +13,8 @@ namespace BepInEx
     public class BepInPlugin : Attribute
     {
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
 
-        public BepInPlugin(string guid, string name, string version)
-        {
-            GUID = guid;
-            Name = name;
-            Version = version;
-        }
+        public BepInPlugin(string guid, string name, string version) => GUID = guid;
     }
 }
 
@@ -58,7 +51,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data) =>
             Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
@@ -74,20 +66,9 @@ namespace BepInEx.Configuration
 {
     public class ConfigEntry<T>
     {
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
-        public T DefaultValue { get; }
         public T Value { get; set; }
 
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
-        {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
-            Value = defaultValue;
-        }
+        internal ConfigEntry(T defaultValue) => Value = defaultValue;
 
         internal string Text => Convert.ToString(Value, CultureInfo.InvariantCulture);
     }
@@ -123,7 +104,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             if (_read.TryGetValue((section, key), out var text))
             {
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
