@@ -80,6 +80,9 @@ public static class Program
         Input.Down.Clear();
     }
 
+    private static void Clock() => Console.WriteLine("[clock] " +
+        SessionData.Instance.LongDateString(SessionData.Instance.gameTime, true, false, false, false, true, false, false, false));
+
     private static void RunGameMinutes(float minutes)
     {
         float until = SessionData.Instance.gameTime + minutes / 60f;
@@ -116,13 +119,13 @@ public static class Program
                 break;
             case "wait":
                 RunGameMinutes(Number(a, 1));
-                Console.WriteLine("[clock] " + SessionData.Instance.LongDateString(SessionData.Instance.gameTime, true, false, false, false, true, false, false, false));
+                Clock();
                 break;
             case "time":
                 float now = SessionData.Instance.gameTime, target = Mathf.Floor(now / 24f) * 24f + Number(a, 1);
                 SessionData.Instance.gameTime = target > now ? target : target + 24f;
                 Frame();
-                Console.WriteLine("[clock] " + SessionData.Instance.LongDateString(SessionData.Instance.gameTime, true, false, false, false, true, false, false, false));
+                Clock();
                 break;
             case "goto":
                 MoveTo(player, Place(Arg(a, 1)));
@@ -352,7 +355,7 @@ public static class Program
         foreach (var go in GameObject.All.Where(g => g.activeInHierarchy))
         {
             var text = go.GetComponent<TMPro.TextMeshProUGUI>();
-            if (text != null && text.text.Length > 0) Console.WriteLine($"[screen] {go.transform.parent?.gameObject.transform.parent?.gameObject.name}/{go.name} {text.color}: {text.text}");
+            if (text != null && text.text.Length > 0) Console.WriteLine($"[screen] {go.transform.parent?.parent?.gameObject.name}/{go.name} {text.color}: {text.text}");
         }
     }
 
