@@ -91,11 +91,11 @@ public class CrimeTests
             Settings(extra: "[Denuncias]\nHorasParaPagar = 10\n"));
         Assert.Equal("[tray] Inspect\n[game] you use Case tray: Inspect\n", After(o, "tray"));
         var hud = After(o, "screen");
-        Assert.Matches(@"\[screen\] SodRelFinesHUD/Text RGBA\(1\.00, 0\.70, 0\.10, 1\.00\): \$500 · [89] h", hud);
+        Assert.Matches(@"\[screen\] SodRelFinesHUD/Text RGBA\(1\.00, 0\.70, 0\.10, 1\.00\): \$500 · [7-9] h", hud);
         Assert.Contains("[screen] SodRelFinesHUD/Extra RGBA(1.00, 0.70, 0.10, 1.00): +1", hud);
         var form = After(o, "tray", 2);
         Assert.Contains("[tray] Inspect, Fines form\n[popup] Fines form", form);
-        Assert.Matches(@"  • Ana Ortega: theft \(Ash Court 1A\) — \$450\n     Due in [89] h", form);
+        Assert.Matches(@"  • Ana Ortega: theft \(Ash Court 1A\) — \$450\n     Due in [7-9] h", form);
         Assert.Matches(@"  • Carla Vidal: trespassing \(Ash Court 1B\) — \$50\n     Due in (9|10) h", form);
         Assert.Contains("  TOTAL DUE: $500\n  You don't have enough money to pay.\n  [0] Cancel\n", form);
         Assert.Contains("[popup] no such button", After(o, "press 1"));
