@@ -586,7 +586,7 @@ namespace SodRelaciones
             return $"{total / 60}:{total % 60:00}";
         }
 
-        /// <summary>The inhabitant whose partner the visitor is cheating with, if any; null otherwise.</summary>
+        /// <summary>The inhabitant who has the visitor over behind their partner's back, if any; null otherwise.</summary>
         private static Human BetrayedHost(NewAddress addr, Human visitor, float time)
         {
             if (addr == null) return null;
@@ -596,7 +596,7 @@ namespace SodRelaciones
                 if (h == null || h.partner == null || h.partner.humanID == visitor.humanID) continue;
                 // More than an hour after the event, where people are now says nothing, so only
                 // the paramour link counts. For a fresh sighting, any inhabitant whose partner is
-                // at the address counts.
+                // away from the address counts.
                 if (Now - time > 1f)
                 {
                     if (IdentityDialog.Same(h.paramour, visitor)) return h;
@@ -604,7 +604,7 @@ namespace SodRelaciones
                 else
                 {
                     var loc = h.partner.currentGameLocation;
-                    if (loc != null && loc.thisAsAddress != null && loc.thisAsAddress.id == addr.id) return h;
+                    if (loc == null || loc.thisAsAddress == null || loc.thisAsAddress.id != addr.id) return h;
                 }
             }
             return null;
@@ -1692,7 +1692,7 @@ namespace SodRelaciones
             {
                 GossipKind.LateArrival  => "gossip2_late",
                 GossipKind.NightVisitor => "gossip2_visitor",
-                GossipKind.Scream       => r.Take == "intimate" ? "gossip2_scream_intimate" : "gossip2_scream",
+                GossipKind.Scream       => r.Take == "intimate" ? "gossip2_scream_intimate" : r.Take == "street" ? "gossip2_scream_street" : "gossip2_scream",
                 GossipKind.Gunshot      => r.Take == "sure" ? "gossip2_gunshot_sure" : "gossip2_gunshot_doubt",
                 GossipKind.Suspicious   => r.Where != null ? "gossip2_suspicious" : "gossip2_suspicious_noplace",
                 _                       => "gossip2_noise",

@@ -73,6 +73,14 @@ public class GossipTests
     }
 
     [Fact]
+    public void AStreetScreamIsRetoldAsAStreet()
+    {
+        const string heard = "wait 1; time 23; hear Kim scream ElmStreet; " + Spread + "goto 250; talk Elena; ask 2; ask 1; ask 1";
+        Assert.Contains("Elena Soto: Kim Park says that a little while ago, late, someone screamed out in the street.", Run(heard, Settings(keys: true)));
+        Assert.Contains("Elena Soto: Dice Kim Park que hace un rato, ya tarde, alguien gritó en la calle.", Run("lang Spanish; " + heard, Settings(keys: true)));
+    }
+
+    [Fact]
     public void AConfrontedLoverDeniesTheAffairAndShowsNerves()
     {
         var o = Run("wait 1; time 23; move Ana 150; move Diego ElmStreet; move Diego 102; move Ana 101; " + Spread +
@@ -99,13 +107,15 @@ public class GossipTests
     [Fact]
     public void LettersAndDiariesShowInTheMessageThreadsAndSurviveATextReload()
     {
-        var o = Run("wait 4320; messages Bruno; messages Luis; lang English; messages Bruno; wait 5; messages Bruno; " + Night + "messages Ana; die Carla Diego; wait 61", Settings());
+        var o = Run("wait 4320; messages Bruno; messages Luis; lang English; messages Bruno; wait 5; messages Bruno; move Bruno ElmStreet; " + Night + "messages Ana; die Carla Diego; wait 61", Settings());
         var letters = After(o, "messages Bruno");
         Assert.Contains("  Ana Ortega -> Bruno Vidal (16:00)\n    Complaint\n    Bruno: Please keep the noise down at night.", letters);
         Assert.Contains("  Felix Mora -> Luis Gil (13:00)\n    Complaint\n", After(o, "messages Luis"));
         Assert.Contains("\n    sodrel_mail_", After(o, "messages Bruno", 2));
         Assert.Equal(letters, After(o, "messages Bruno", 3));
         Assert.Contains("  Ana Ortega -> Ana Ortega (23:00)\n    Diary — Day 4, 23:00\n", After(o, "messages Ana"));
+        // Carla has the visitor over while Bruno is out: her place, his absence.
+        Assert.Contains(" slipped into Carla Vidal's place again at 23:00, and no sign of Bruno Vidal.", After(o, "messages Ana"));
         // Once a death is linked to what she wrote, the diary gets one more line.
         Assert.Matches(@"«Diary — Day \d, \d\d:\d\d» They found Carla Vidal dead\.", After(o, "wait 61"));
     }
