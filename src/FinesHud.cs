@@ -103,7 +103,7 @@ public static class FinesHud
     float now = SessionData.Instance.gameTime;
     var open = RelationState.Reports.Where(r => r.Filed && !r.Paid).ToList();
     // With no open reports the value is float.MaxValue, so the colour stays white unless Wanted is
-    // set.
+    // set, and no hours are shown.
     float nearest = open.Count > 0 ? open.Min(r => r.DueAt) - now : float.MaxValue;
     string money = CityControls.Instance.cityCurrency + RelationState.PendingFines;
     string time;
@@ -116,12 +116,12 @@ public static class FinesHud
     else
     {
       // Hours round up. For example, 5.2 h left shows "6 h" but is coloured red because 5.2 < 6.
-      time = $"{Mathf.CeilToInt(nearest)} h";
+      time = open.Count > 0 ? $"{Mathf.CeilToInt(nearest)} h" : "";
       // Under 6 h is red, under 12 h amber, otherwise white.
       _color = nearest < RedHours ? Red : nearest < AmberHours ? Amber : White;
       _pulse = false;
     }
-    _text.text = money + " · " + time;
+    _text.text = time.Length > 0 ? money + " · " + time : money;
     _extra.text = open.Count > 1 ? $"+{open.Count - 1}" : "";
     _panel.SetActive(true);
     Animate();

@@ -82,6 +82,7 @@ namespace SodRelaciones
         private const float DocsGraceSeconds = 6f;
         private static Citizen _leftDocsCitizen = null;
         private static float _leftDocsAt;
+        private static Alias _leftDocsAlias = null;
 
         private const string MsgFetch = "sodrel_fetch";
         private const float FetchMinTrust = 0.4f;
@@ -814,9 +815,9 @@ namespace SodRelaciones
 
             _stage = Stage.None;
             // The plain greeting plays only if no pending answer was given and the detective
-            // reaction said nothing.
+            // reaction said nothing. A woman's warm greeting has its own line.
             if (!AnswerPending(cit) && !detectiveRevealed)
-                Say(cit, "real_" + Tier(rec.Trust));
+                Say(cit, "real_" + Tier(rec.Trust) + (cit.gender == Human.Gender.Female && Tier(rec.Trust) == "warm" ? "_f" : ""));
             // Past crimes are reported only when the real name was given.
             if (alias == null) Reports.ReportPastCrimes(cit);
         }
@@ -1290,6 +1291,7 @@ namespace SodRelaciones
                 {
                     _leftDocsCitizen = _stageCitizen;
                     _leftDocsAt = Time.realtimeSinceStartup;
+                    _leftDocsAlias = _givenAlias;
                 }
                 // The stage, its NPC and any pending answer never carry into the next
                 // conversation.
@@ -1319,11 +1321,13 @@ namespace SodRelaciones
 
                 OpenAction action = DecideOnOpen(cit);
 
-                // Vuelve quien se fue a medias de enseñar la documentación: se le vuelve a pedir
+                // Vuelve quien se fue a medias de enseñar la documentación: se le vuelve a pedir,
+                // con el alias que dio antes de irse
                 if (_leftDocsCitizen != null && _leftDocsCitizen.humanID == cit.humanID
                     && Time.realtimeSinceStartup - _leftDocsAt <= DocsGraceSeconds)
                 {
                     _leftDocsCitizen = null;
+                    _givenAlias = _leftDocsAlias;
                     _stage = Stage.Documents;
                     AddDocumentOptions(cit);
                     action = OpenAction.ResumeDocuments;

@@ -229,16 +229,23 @@ public static class Reports
     /// <summary>
     /// La multa activa está cubierta por una denuncia en trámite (no hacen falta multas duplicadas).
     /// In-game: the active fine is covered by a report being processed (no duplicate fines needed).
+    /// Covered fines are taken off the game's list, so only the others are charged on the spot.
     /// </summary>
     private static bool ActiveFinesCoveredByReport()
     {
         // Any open report at the fine's address counts, filed or not. Fines without an address
-        // never match, because AddressId must be 0 or more.
-        foreach (var fine in StatusController.Instance.activeFineRecords)
+        // never match, because AddressId must be 0 or more. Backwards, so RemoveAt skips none.
+        var fines = StatusController.Instance.activeFineRecords;
+        var covered = false;
+        for (int i = fines.Count - 1; i >= 0; i--)
             foreach (var r in RelationState.Reports)
-                if (!r.Cancelled && !r.Paid && r.AddressId >= 0 && r.AddressId == fine.addressID)
-                    return true;
-        return false;
+                if (!r.Cancelled && !r.Paid && r.AddressId >= 0 && r.AddressId == fines[i].addressID)
+                {
+                    fines.RemoveAt(i);
+                    covered = true;
+                    break;
+                }
+        return covered;
     }
 
     private static int StolenValue(StatusController.FineRecord fine)
@@ -440,15 +447,14 @@ public static class Reports
     {
         private static void Prefix(out int __state)
         {
-            // -1 tells the Postfix not to refund.
+            // -1 tells the Postfix that no fine was deferred.
             __state = -1;
             try
             {
                 // Antes de cobrar las multas en el momento, amplía las denuncias pendientes
                 // In-game: before charging fines on the spot, widens the pending reports.
                 MergePendingReports();
-                // Money is recorded before the game charges, and only when a report already covers
-                // a fine.
+                // The fines that a report already covers leave the list before the game charges.
                 if (ActiveFinesCoveredByReport()) __state = GameplayController.Instance.money;
             }
             catch (System.Exception e) { Plugin.Logger.LogError("Error comprobando multas en el momento: " + e); }
@@ -457,14 +463,12 @@ public static class Reports
         private static void Postfix(int __state)
         {
             if (__state < 0) return;
+            // What the game charged is for the fines that no report covers; nothing is refunded.
             var spent = __state - GameplayController.Instance.money;
-            // Nothing is refunded when nothing was charged.
-            if (spent <= 0) return;
             // No se cobran ahora: se cobran con la denuncia
             // In-game: they aren't deducted now: they're collected with the report.
-            GameplayController.Instance.AddMoney(spent, false, "fines");
             Notify(Texts.Get("msg_fine_deferred"));
-            Plugin.Debug($"Multa en el momento ({spent}) anulada: se pagará con la denuncia");
+            Plugin.Debug($"Multas en el momento cubiertas por una denuncia: se pagarán con ella (cobrado ahora: {spent})");
         }
     }
 

@@ -1412,6 +1412,7 @@ namespace SodRelaciones
             ["detective_police"] = "A private investigator. Fine, but keep out of police business.",
             ["opt_refuse"] = "That's none of your business.",
             ["real_warm"] = "Nice to meet you. How can I help?",
+            ["real_warm_f"] = "Nice to meet you. How can I help?",
             ["real_neutral"] = "Right. What do you want?",
             ["real_cold"] = "Hm. Make it quick.",
             ["refuse_ok"] = "Suit yourself. What do you want?",

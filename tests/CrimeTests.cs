@@ -46,10 +46,11 @@ public class CrimeTests
     [Fact]
     public void AnOpenReportGrowsAndTheOnTheSpotFineIsGivenBack()
     {
-        var o = Run(AnaKnowsYou + "crime Trespass; chase Ana; crime Robbery 800; escape; caught; wait 100", Settings());
+        var o = Run(AnaKnowsYou + "crime Trespass; chase Ana; crime Robbery 800; escape; goto 102; crime Damage 300; caught; wait 100", Settings());
         Assert.Contains("Denuncia de Ana Ortega ampliada: trespassing, theft, robado 800, multa 1000, grave: True", After(o, "escape"));
         var caught = After(o, "caught");
-        Assert.Contains("[money] -200 (Fines), now 2800", caught);
+        // Only the damage at 1B, which no report covers, is charged now.
+        Assert.Contains("[money] -300 (Fines), now 2700", caught);
         Assert.Contains("[message] Your stolen goods were confiscated. The fine goes on the report: pay it at City Hall.", caught);
         Assert.Contains("[money] 3000", Run(AnaKnowsYou + "crime Trespass; chase Ana; crime Robbery 800; caught; money", Settings()));
         Assert.Contains("for: trespassing, theft. Serious crime", After(o, "wait 100"));

@@ -30,6 +30,10 @@ public class SaveDebugTests
         o = Run("load slot1.sav; goto 101; talk Ana", Settings(), dir: dir);
         Assert.Contains("slot1.sod.sodrel.json", After(o, "load slot1.sav"));
         Assert.DoesNotContain("who are you", After(o, "talk Ana"));
+        // An older sidecar with fines but no reports shows the fines without hours.
+        File.WriteAllText(Path.Combine(dir, "slot1.sodrel.json"), "{\"Version\":3,\"PendingFines\":120}");
+        o = Run("load slot1.sav; wait 1; screen", Settings(), dir: dir);
+        Assert.Equal("[screen] SodRelFinesHUD/Text RGBA(0.95, 0.95, 0.95, 1.00): $120\n", After(o, "screen"));
         File.WriteAllText(Path.Combine(dir, "slot1.sodrel.json"), "{ not json");
         o = Run("load slot1.sav; goto 101; talk Ana", Settings(), dir: dir);
         Assert.Contains("[Error  :SoD Relaciones] No se pudo cargar el estado de relaciones", After(o, "load slot1.sav"));
@@ -41,6 +45,7 @@ public class SaveDebugTests
     {
         var o = Run("goto 101; lang Spanish; talk Ana; ask 2; bye; crime Trespass; chase Ana; wait 100; tray; press 0; lang English; tray", Settings());
         Assert.Contains("  2. Soy Sam Marlowe.\n", After(o, "talk Ana"));
+        Assert.Contains("Ana Ortega: Encantada. ¿En qué puedo ayudarle?", After(o, "ask 2"));
         Assert.Contains("[tray] Inspect, Formulario de multas\n[popup] Formulario de multas", After(o, "tray"));
         Assert.Contains("[tray] Inspect, Fines form\n[popup] Fines form", After(o, "tray", 2));
     }
