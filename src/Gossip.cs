@@ -457,6 +457,7 @@ namespace SodRelaciones
             // home is stored as the street, with AddressId -1.
             if (!IsHome(src)) src = null;           // the street
 
+            string take = Interpret(kind, src);
             Add(new Rumour
             {
                 WitnessId = listener.humanID,
@@ -464,10 +465,10 @@ namespace SodRelaciones
                 Kind = kind,
                 Time = Now,
                 AddressId = src != null ? src.id : -1,
-                Take = Interpret(kind, src),
+                Take = take,
             });
             Plugin.Debug($"Cotilleo: {listener.GetCitizenName()} ha oído {kind} " +
-                         $"({(src != null ? Place(src) : "en la calle")}) y cree que es «{Interpret(kind, src)}»");
+                         $"({(src != null ? Place(src) : "en la calle")}) y cree que es «{take}»");
         }
 
         /// <summary>
@@ -1742,10 +1743,11 @@ namespace SodRelaciones
         private static string DayKey(float time)
         {
             // Between 20:00 and 07:00 the day word follows NightIndex, so 22:00 yesterday asked
-            // about at 10:00 today is last night. Daytime uses calendar days.
+            // about at 10:00 today is last night: for the asker the night ends at 07:00, five
+            // hours before NightIndex turns. Daytime uses calendar days.
             if (Between(HourOf(time), 20f, 7f))
             {
-                int nights = NightIndex(Now) - NightIndex(time);
+                int nights = NightIndex(Now + 5f) - NightIndex(time);
                 if (nights > 0)
                 {
                     switch (nights)

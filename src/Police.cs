@@ -64,7 +64,7 @@ namespace SodRelaciones
                     {
                         Identified(c, rec.Suspicious ? "recuerda que huiste de enseñarle los papeles" :
                             saw ? "te conoce por tu nombre" : "te reconoce por la descripción");
-                        c.ai.SetPersue(Player.Instance, false, 1, true, LastHitWindow);
+                        c.ai.SetPersue(Player.Instance, false, 1, true, EnforcerResponseRange);
                         // Returning here means at most one enforcer reacts per tick.
                         return;
                     }
