@@ -12,10 +12,6 @@ namespace SodRelaciones;
 /// </summary>
 public static class Detective
 {
-    /// <summary>
-    /// The same 0.30 sets the spread of the random part of Opinion, the trader penalty, and the
-    /// scale applied on Reveal.
-    /// </summary>
     private const float RevealTrust = 0.30f;
 
     /// <summary>
@@ -69,7 +65,7 @@ public static class Detective
     public static float Opinion(Human h)
     {
         // Una parte aleatoria, fija para cada ciudadano, más el peso de sus rasgos.
-        float opinion = BaseOpinion + (float)(new Random(h.humanID * 7919).NextDouble() - 0.5) * RevealTrust;
+        float opinion = BaseOpinion + (float)(new Random(h.humanID * 7919).NextDouble() - 0.5) * 0.30f;
 
         // The seeded part is 0.08 ± 0.15 and is fixed for a given humanID. Each listed trait adds
         // its weight on top, once per entry in characterTraits.
@@ -79,7 +75,7 @@ public static class Detective
         // The penalties stack: police -0.4, trader -0.3, active murderer -0.6.
         if (h.isEnforcer) opinion -= 0.4f;
         Citizen? c = h.TryCast<Citizen>();
-        if (c != null && Aliases.IsTrader(c)) opinion -= RevealTrust;
+        if (c != null && Aliases.IsTrader(c)) opinion -= 0.3f;
         // El que ya mató ve al detective como una amenaza.
         if (IdentityDialog.IsActiveMurderer(h)) opinion -= 0.6f;
 

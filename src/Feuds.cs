@@ -50,12 +50,12 @@ public static class Feuds
         if (f != null) { if (f.AId == h.humanID) f.DetailedByA = true; else f.DetailedByB = true; }
         var e = f != null ? Rival(f, h) : null; if (e == null) return l; person = e;
         if (f.Kind == "neighbour") place = e.home;
-        // Despite its name, this holds days. Real elapsed days (at least 1) plus an extra 20–199
-        // days. The extra is seeded by the pair's ids, so repeated details give the same figure.
-        // For example, 1 + 119 = 120 days reads as 4 months.
-        int months = Mathf.Max(1, Mathf.RoundToInt((Now - f.Since) / 24f))
-            + new System.Random(f.AId * 31 + f.BId).Next(CitizensPerWorkFeud, 200);
-        l.Add(string.Format(Texts.Variant("grievance_more_" + f.Cause), e.GetCitizenName(), Months(months)));
+        // Real elapsed days (at least 1) plus an extra 20–199 days. The extra is seeded by the
+        // pair's ids, so repeated details give the same figure. For example, 1 + 119 = 120 days
+        // reads as 4 months.
+        int days = Mathf.Max(1, Mathf.RoundToInt((Now - f.Since) / 24f))
+            + new System.Random(f.AId * 31 + f.BId).Next(20, 200);
+        l.Add(string.Format(Texts.Variant("grievance_more_" + f.Cause), e.GetCitizenName(), Months(days)));
         // Only a rumour this citizen both witnessed and invented. Marking it Told keeps it from
         // being repeated.
         var r = RelationState.Rumours.FirstOrDefault(x => x.WitnessId == h.humanID && x.FabricatedBy == h.humanID && !x.Told);
@@ -209,7 +209,7 @@ public static class Feuds
                 f.LastMail = Now;
                 // A is the sender 60% of the time and B otherwise. LastMail keeps mails for the
                 // same feud at least 48 game hours apart.
-                var (liar, target) = Random.value < SlanderMaxAgreeableness ? (a, b) : (b, a);
+                var (liar, target) = Random.value < 0.6f ? (a, b) : (b, a);
                 Mails.FeudMail(liar, target, f.Cause);
             }
         }
@@ -281,7 +281,7 @@ public static class Feuds
         float score = 0f;
         // The rival must pass the chosen MO's victim trait test; otherwise the original victim
         // stands.
-        if (!mc.TraitTest((Human)rival, ref rules, ref score)) return;
+        if (!mc.TraitTest(rival, ref rules, ref score)) return;
         var from = mc.currentVictim != null ? mc.currentVictim.GetCitizenName() : "nadie";
         // The site is cleared because it was picked for the previous victim.
         mc.currentVictim = rival; mc.currentVictimSite = null;

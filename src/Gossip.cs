@@ -16,29 +16,17 @@ namespace SodRelaciones
         // ---- The short vocabulary ----
         private const float NightFrom = 23f;
         private const float NightTo = 6f;
-        /// <summary>
-        /// 0.8 is also the cutoff between argument and strange in Interpret, and between argument
-        /// and tv in seeded screams.
-        /// </summary>
         private const float SeenChance = 0.8f;
         private const float HeardAwakeChance = 0.45f; // awake, at home: knows who's in the flat
         private const float HeardAsleepChance = 0.08f;
         private const int MaxWitnesses = 6;       // per sighting, keep the cost down
         private const float CoupleNoiseChance = 0.03f; // per pair, per night-hour
         private const float NoiseAwakeChance = 0.6f;
-        /// <summary>
-        /// 0.3 is also the precision threshold for exact times and two-part descriptions, and the
-        /// minimum acquaintance for passing a rumour on.
-        /// </summary>
         private const float NoiseAsleepChance = 0.3f;  // thin walls: sleepers hear, less
 
         // ---- The long vocabulary ----
         private const float ExpireHours = 96f;    // what nobody retells goes (~4 days)
         private const int MaxRumours = 2500;
-        /// <summary>
-        /// This is also the window, in game hours, between two reports of the same sound by one
-        /// hearer.
-        /// </summary>
         private const float MinTellTrust = 0.25f; // below this, nothing is told
         private const int MaxToldPerAsk = 1;      // one rumour per conversation
         private const float ShareBase = 0.45f;
@@ -47,9 +35,6 @@ namespace SodRelaciones
         private const float ShareOpinion = 0.6f;
         private const float ShareSensitive = -0.2f; // secrets are kept, trivia is traded
         private const float ShareTrivial = 0.15f;
-        /// <summary>
-        /// This is also the bonus the nosy get for sharing trivia.
-        /// </summary>
         private const float ReconsiderTrust = 0.1f; // up this much → bring it up again
         private const float SpreadBase = 0.04f;   // chance per rumour, per hour, someone retells it
         private const float SpreadExtraversion = 0.12f;
@@ -72,10 +57,6 @@ namespace SodRelaciones
         private const int MaxDiaryPerNight = 2;
         private static Dictionary<(int building, int floor), List<Human>> _byFloor;  // residents by floor, only while the past is seeded
         private const int HistoryNights = 3;
-        /// <summary>
-        /// 0.4 is also the tv share of screams with no couple, and the chance that a doubtful
-        /// gunshot turns sure when retold.
-        /// </summary>
         private const float HistoryWitnessChance = 0.4f;
         private const int HistoryMaxWitnesses = 3;
         private const float AffairVisitChance = 0.5f;
@@ -136,13 +117,13 @@ namespace SodRelaciones
           : c.conscientiousness;
 
         /// <summary>
-        /// This is how long rumours last for this witness: 24 hours with memory loss, 48
-        /// (SpreadMaxAge) if forgetful, and 96 otherwise. null falls back to 96.
+        /// This is how long rumours last for this witness: 24 hours with memory loss, 48 if
+        /// forgetful, and 96 otherwise. null falls back to 96.
         /// </summary>
         private static float Memory(Human c) =>
             c == null ? ExpireHours :
             Has(c, "Affliction-MemoryLoss") ? 24f :
-            Has(c, "Quirk-Forgetful") ? SpreadMaxAge : ExpireHours;
+            Has(c, "Quirk-Forgetful") ? 48f : ExpireHours;
 
         /// <summary>
         /// The traits that make someone a better or worse witness, as a
@@ -440,9 +421,7 @@ namespace SodRelaciones
 
             // The same hearer does not report the same kind of sound again within a quarter of an hour.
             var key = (listener.humanID, kind);
-            // Game time is in hours, so the 0.25 of MinTellTrust is that quarter hour. Changing
-            // the trust threshold changes this window as well.
-            if (_lastHeard.TryGetValue(key, out float before) && Now - before < MinTellTrust) return;
+            if (_lastHeard.TryGetValue(key, out float before) && Now - before < 0.25f) return;
             // This is stored before the own-home check below, so a sound in their own home also
             // starts the quarter-hour window.
             _lastHeard[key] = Now;
@@ -481,12 +460,12 @@ namespace SodRelaciones
             {
                 case GossipKind.Scream:
                     if (src == null) return "street";
-                    // With a couple there: below 0.45 it is intimate, up to 0.8 (SeenChance) an
-                    // argument, and above that strange.
+                    // With a couple there: below 0.45 it is intimate, up to 0.8 an argument, and
+                    // above that strange.
                     if (HasCouple(src))
-                        return roll < 0.45f ? "intimate" : roll < SeenChance ? "argument" : "strange";
-                    // Without a couple, 0.4 (HistoryWitnessChance) gives tv and the rest strange.
-                    return roll < HistoryWitnessChance ? "tv" : "strange";
+                        return roll < 0.45f ? "intimate" : roll < 0.8f ? "argument" : "strange";
+                    // Without a couple, 0.4 gives tv and the rest strange.
+                    return roll < 0.4f ? "tv" : "strange";
 
                 case GossipKind.Gunshot:
                     return roll < 0.5f ? "doubt" : "sure";
@@ -769,7 +748,7 @@ namespace SodRelaciones
                     // gives 0.02 + 0.12 × 0.5 = 0.08, like 0 gives 0.14, and like 1 gives 0.02.
                     if (UnityEngine.Random.value < ArgumentBase + ArgumentDislike * (1f - CoupleLike(addr)))
                         HistoryEntry(GossipKind.Scream, null, addr, At(0f, 4f), seen: false,
-                            take: UnityEngine.Random.value < SeenChance ? "argument" : "tv");
+                            take: UnityEngine.Random.value < 0.8f ? "argument" : "tv");
                 }
             }
             _byFloor = null;
@@ -1016,7 +995,7 @@ namespace SodRelaciones
             var parts = new List<string>();
             string day = DayWord(r.Time);
             // A precision of 0.3 or more gives the clock time; below that, only the day.
-            parts.Add(precision >= NoiseAsleepChance
+            parts.Add(precision >= 0.3f
                 ? string.Format(Texts.Variant("details_time_exact"), day, Clock(r.Time))
                 : string.Format(Texts.Variant("details_time_vague"), day));
 
@@ -1332,8 +1311,7 @@ namespace SodRelaciones
             {
                 var h = acq.with;
                 if (h == null || h.isPlayer || h.isDead) continue;
-                // acq.known must reach 0.3, the value of NoiseAsleepChance.
-                if (acq.known < NoiseAsleepChance) continue;     // knows them, but not well enough
+                if (acq.known < 0.3f) continue;     // knows them, but not well enough
                 if (h.humanID == r.SubjectId || h.humanID == r.SourceId) continue;
                 found.Add(h);
             }
@@ -1346,9 +1324,9 @@ namespace SodRelaciones
             string take = r.Take;
             // When retold, a doubtful gunshot becomes sure 40% of the time, and a tv or intimate
             // scream becomes strange 30% of the time.
-            if (r.Kind == GossipKind.Gunshot && take == "doubt" && UnityEngine.Random.value < HistoryWitnessChance)
+            if (r.Kind == GossipKind.Gunshot && take == "doubt" && UnityEngine.Random.value < 0.4f)
                 take = "sure";
-            if (r.Kind == GossipKind.Scream && (take == "tv" || take == "intimate") && UnityEngine.Random.value < NoiseAsleepChance)
+            if (r.Kind == GossipKind.Scream && (take == "tv" || take == "intimate") && UnityEngine.Random.value < 0.3f)
                 take = "strange";
             return new Rumour
             {
@@ -1444,7 +1422,7 @@ namespace SodRelaciones
 
             // The more conscientious the witness, the more details; the choice
             // is seeded, so the same witness describes the same person the same way.
-            int detail = conscientiousness >= 0.6f ? parts.Count : conscientiousness >= NoiseAsleepChance ? 2 : 1;
+            int detail = conscientiousness >= 0.6f ? parts.Count : conscientiousness >= 0.3f ? 2 : 1;
             // The seed depends on the subject and the conscientiousness. humanID 7 at 0.5 gives 7
             // × 31 + 500 = 717, so that witness always picks the same parts in the same order.
             var rng = new System.Random(h.humanID * 31 + Mathf.RoundToInt(conscientiousness * 1000f));
@@ -1524,8 +1502,7 @@ namespace SodRelaciones
                          + cit.extraversion * ShareExtraversion;
             if (state.KnowsDetective) chance += Detective.Opinion(cit) * ShareOpinion;
             chance += Sensitive(r) ? ShareSensitive : ShareTrivial;
-            // The 0.1 added here is the value of ReconsiderTrust.
-            if (!Sensitive(r) && Has(cit, "Char-Nosy")) chance += ReconsiderTrust;   // gossip-mongers share trivia freely
+            if (!Sensitive(r) && Has(cit, "Char-Nosy")) chance += 0.1f;   // gossip-mongers share trivia freely
             if (r.FabricatedBy == cit.humanID) chance += 0.35f;                       // a made-up rumour is meant to be told
             return Mathf.Clamp(chance, 0.05f, 0.95f);
         }
@@ -1791,7 +1768,7 @@ namespace SodRelaciones
                 int h = Hour12(q / 60);
                 part = string.Format(Texts.Variant(h == 1 ? "time_exact_one" : "time_exact"), h, q % 60);
             }
-            else if (conscientiousness >= NoiseAsleepChance)
+            else if (conscientiousness >= 0.3f)
             {
                 // The time is rounded to the whole hour, so 14:40 is said as three.
                 int h = Hour12(Mathf.RoundToInt(hour));

@@ -384,7 +384,7 @@ namespace SodRelaciones
         {
             // Bands: 0.6 and up is warm, 0.4 up to 0.6 is neutral, below 0.4 is cold.
             if (trust >= 0.6f) return "warm";
-            if (trust >= FetchMinTrust) return "neutral";
+            if (trust >= 0.4f) return "neutral";
             return "cold";
         }
 
@@ -862,7 +862,7 @@ namespace SodRelaciones
             _pending = null;
             // On-duty police take -0.3 and anyone else -0.2. If trust ends up under 0.3, the
             // conversation ends.
-            RelationState.AddTrust(cit, IsOnDutyPolice(cit) ? ContradictionTrust : -0.2f, "se ha negado a identificarse");
+            RelationState.AddTrust(cit, IsOnDutyPolice(cit) ? -0.3f : -0.2f, "se ha negado a identificarse");
 
             if (rec.Trust < EndConversationThreshold)
                 Say(cit, "refuse_end", true);
@@ -874,11 +874,11 @@ namespace SodRelaciones
         private static bool WantsDocuments(Citizen cit)
         {
             if (IsOnDutyPolice(cit)) return UnityEngine.Random.value < DocsChancePolice; // Pide carnet
-            // Trust below FetchMinTrust (0.4) raises the base from 0.1 to 0.35, and being at home
-            // adds 0.25, so a wary NPC at home asks 60% of the time.
-            float base_chance = RelationState.Get(cit).Trust < FetchMinTrust ? DocsChanceDistrust : DocsChanceBase; // Si no le gustas de primeras
-            if (cit.home != null && cit.currentGameLocation == cit.home) base_chance += DocsChanceAtHome;
-            return UnityEngine.Random.value < base_chance;
+            // Trust below 0.4 raises the base from 0.1 to 0.35, and being at home adds 0.25, so a
+            // wary NPC at home asks 60% of the time.
+            float baseChance = RelationState.Get(cit).Trust < 0.4f ? DocsChanceDistrust : DocsChanceBase; // Si no le gustas de primeras
+            if (cit.home != null && cit.currentGameLocation == cit.home) baseChance += DocsChanceAtHome;
+            return UnityEngine.Random.value < baseChance;
         }
 
         // ===================================================================
@@ -1846,9 +1846,9 @@ namespace SodRelaciones
                     float reporterScore = 0.05f + 0.15f * cit.extraversion
                         + (HasTrait(cit, "Char-Nosy") ? 0.15f : 0f)
                         + (HasTrait(cit, "Char-Enthusiastic") ? 0.1f : 0f)
-                        - (HasTrait(cit, "Char-Paranoid") ? DocsChanceAtHome : 0f)
-                        - (HasTrait(cit, "Char-Guarded") ? HostileThreshold : 0f)
-                        - (HasSecret(cit) ? HostileThreshold : 0f);
+                        - (HasTrait(cit, "Char-Paranoid") ? 0.25f : 0f)
+                        - (HasTrait(cit, "Char-Guarded") ? 0.2f : 0f)
+                        - (HasSecret(cit) ? 0.2f : 0f);
                     Believed(cit, "reporter", reporterScore, 0.5f);
                     break;
 
@@ -1859,14 +1859,14 @@ namespace SodRelaciones
                     {
                         // A score of 0.15 at weight 0.5 gives +0.075 trust and the good tone, with
                         // its own line.
-                        Believed(cit, "curious", FakeDetectConscientious, 0.5f, "motive_curious_nosy");
+                        Believed(cit, "curious", 0.15f, 0.5f, "motive_curious_nosy");
                         break;
                     }
                     // Both scores land in the bad tone: -0.3 gives -0.15 trust and -0.15 gives
                     // -0.075. So outside nosy NPCs the curious excuse never gets the question
                     // answered.
                     float curiousScore = (HasTrait(cit, "Char-Paranoid") || HasTrait(cit, "Char-Suspicious"))
-                        ? ContradictionTrust : -0.15f;
+                        ? -0.3f : -0.15f;
                     Believed(cit, "curious", curiousScore, 0.5f);
                     break;
             }
