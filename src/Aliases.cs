@@ -51,9 +51,9 @@ public static class Aliases
         {
             return;
         }
-        var name = new Alias { Name = NewName() };
-        RelationState.Aliases.Add(name);
-        Plugin.Debug("Nuevo alias improvisado: " + name.Name);
+        var alias = new Alias { Name = NewName() };
+        RelationState.Aliases.Add(alias);
+        Plugin.Debug("Nuevo alias improvisado: " + alias.Name);
     }
 
     public static Alias BuyFakeId()

@@ -233,14 +233,14 @@ public static class Confront
         // takes precedence over the killer check.
         if (r.FabricatedBy >= 0 && r.FabricatedBy != cit.humanID)
         {
-            var liar0 = Gossip.HumanById(r.FabricatedBy);
-            var liarFeud = liar0 != null ? Feuds.Of(liar0) : null;
+            var liar = Gossip.HumanById(r.FabricatedBy);
+            var liarFeud = liar != null ? Feuds.Of(liar) : null;
             // The plain slander line is used when the rumour names them or the liar's feud
             // involves them. Otherwise the housemate variant is used.
             var onUs = r.SubjectId == cit.humanID ||
                 (liarFeud != null && (liarFeud.AId == cit.humanID || liarFeud.BId == cit.humanID));
-            reply = liar0 != null ? Fmt(onUs ? "confront_slander" : "confront_slander_housemate", liar0.GetCitizenName()) : Fmt("confront_nothing");
-            truth = "bulo inventado por " + (liar0?.GetCitizenName()) + " (enemistad)";
+            reply = liar != null ? Fmt(onUs ? "confront_slander" : "confront_slander_housemate", liar.GetCitizenName()) : Fmt("confront_nothing");
+            truth = "bulo inventado por " + (liar?.GetCitizenName()) + " (enemistad)";
         }
         else
         if (IsKiller(cit, victim, r))
@@ -481,13 +481,13 @@ public static class Confront
                 continue;
             }
             var score = 0f;
-            foreach (var persK in who.acquaintances)
+            foreach (var acq in who.acquaintances)
             {
-                if (persK.with != null && persK.with.humanID == h.humanID)
+                if (acq.with != null && acq.with.humanID == h.humanID)
                 {
                     // The 0.01 lets a known value of 0 beat a stranger. With no break, the last
                     // matching acquaintance sets the score.
-                    score = persK.known + 0.01f;
+                    score = acq.known + 0.01f;
                 }
             }
             if (score > bestScore)

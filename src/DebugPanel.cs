@@ -178,10 +178,9 @@ public static class DebugPanel
         string? feud = Feuds.Describe(h);
         if (feud != null) sb.Append($"<color=#ff8060>Enemistad {feud}</color>\n");
 
-        int late;
-        int lateCount = Gossip.CountFor(h, out late);
+        int count = Gossip.CountFor(h, out int untold);
         // The gossip line appears only when CountFor returns a positive count.
-        if (lateCount > 0) { int stored; sb.Append($"Cotilleos: {Gossip.CountFor(h, out stored)} ({late} sin contar)\n"); }
+        if (count > 0) sb.Append($"Cotilleos: {count} ({untold} sin contar)\n");
 
         // Police status is checked first, so an enforcer never shows as simply working.
         string role = h.isEnforcer ? (h.isOnDuty ? "policía de servicio" : "policía fuera de servicio")

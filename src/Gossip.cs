@@ -504,11 +504,11 @@ namespace SodRelaciones
                     if (c == null || c.isDead || c.home == null || c.home.id == addr.id) continue;
                     var loc = c.currentGameLocation;
                     // Same floor: through the wall. An adjacent floor: through the ceiling, at half.
-                    bool up = (SameFloor(loc, addr) || AdjacentFloor(loc, addr)) &&
+                    bool inEarshot = (SameFloor(loc, addr) || AdjacentFloor(loc, addr)) &&
                               loc.thisAsAddress != null && loc.thisAsAddress.id == c.home.id;
                     // A witness must be in their own home, on the same floor or one floor above or
                     // below.
-                    if (!up) continue;
+                    if (!inEarshot) continue;
                     // Example: awake, one floor away, nosy and with normal hearing gives 0.6 × 0.5
                     // × 1.3 = 0.39.
                     float chance = (Awake(c) ? NoiseAwakeChance : NoiseAsleepChance)
@@ -839,8 +839,8 @@ namespace SodRelaciones
             var names = new List<string>();
             foreach (var g in groups)
             {
-                var victim = HumanById(g.Key);
-                sb.Append($"\n  Asesino: {(victim != null ? victim.GetCitizenName() : "?")}");
+                var killer = HumanById(g.Key);
+                sb.Append($"\n  Asesino: {(killer != null ? killer.GetCitizenName() : "?")}");
                 // One line per witness, for their latest sighting of that person.
                 foreach (var r in g.GroupBy(x => x.WitnessId).Select(x => x.Last()))
                 {
@@ -1190,8 +1190,8 @@ namespace SodRelaciones
         /// <summary>Removes all late-arrival gossip that was not made up.</summary>
         public static void DebugPurgeLate()
         {
-            int before = RelationState.Rumours.RemoveAll(r => r.Kind == GossipKind.LateArrival && r.FabricatedBy < 0);
-            IdentityDialog.Notify($"Depuración: borradas {before} llegadas tarde");
+            int removed = RelationState.Rumours.RemoveAll(r => r.Kind == GossipKind.LateArrival && r.FabricatedBy < 0);
+            IdentityDialog.Notify($"Depuración: borradas {removed} llegadas tarde");
         }
 
         public static void DebugSpread()

@@ -132,7 +132,7 @@ namespace SodRelaciones
 
         private static Human HeardOtherClaim(Citizen cit, string claim, int target, out CitizenRecord told)
         {
-            bool jitterbug = HasTrait(cit, "Char-Nosy");
+            bool nosy = HasTrait(cit, "Char-Nosy");
             var acquaintances = cit.acquaintances.GetEnumerator();
             while (acquaintances.MoveNext())
             {
@@ -146,14 +146,14 @@ namespace SodRelaciones
 
                 // Another NPC's claim only reaches this one once it is older than ClaimTravelHours
                 // of game time. The wait is halved when either side is nosy, so 8 becomes 4.
-                float max = ClaimTravelHours * ((jitterbug || HasTrait(h, "Char-Nosy")) ? 0.5f : 1f);
+                float max = ClaimTravelHours * ((nosy || HasTrait(h, "Char-Nosy")) ? 0.5f : 1f);
                 if (SessionData.Instance.gameTime - r.MotiveTime < max) continue;
 
                 // Example: known 0.8, a nosy listener (0.9), a teller who is not nosy, teller
                 // extraversion 0.4 giving 0.7: 0.8 × 0.9 × 0.7 ≈ 0.50. A nosy teller multiplies
                 // this by 1.5, and the result is capped at 0.95 below.
                 float chance = Mathf.Clamp01(a.known)
-                    * (jitterbug ? ClaimHearNosy : ClaimHearNormal)
+                    * (nosy ? ClaimHearNosy : ClaimHearNormal)
                     * (HasTrait(h, "Char-Nosy") ? 1.5f : 1f)
                     * (0.5f + 0.5f * h.extraversion);
                 if (UnityEngine.Random.value >= Mathf.Min(chance, 0.95f)) continue;
@@ -1955,9 +1955,9 @@ namespace SodRelaciones
             }
 
             // Puede pedirte la placa
-            float pedir = 0.1f + 0.35f * cit.conscientiousness
+            float badgeChance = 0.1f + 0.35f * cit.conscientiousness
                 + ((HasTrait(cit, "Char-Paranoid") || HasTrait(cit, "Char-Suspicious")) ? 0.2f : 0f);
-            if (UnityEngine.Random.value < pedir)
+            if (UnityEngine.Random.value < badgeChance)
             {
                 Say(cit, "motive_police_badge");
                 MotiveCaught(cit, rec, "policía", "motive_police_nobadge");

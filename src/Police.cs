@@ -54,22 +54,21 @@ namespace SodRelaciones
                 if (!c.ActorRaycastCheck(Player.Instance, SightRange, ref hit, false, default, default, default, 1f)) continue;
                 if (!RelationState.TryGet(c, out CitizenRecord rec)) continue;
 
-                // "saw" means the citizen knows the player's real name.
-                bool saw = rec.Identity == IdentityGiven.RealName;
+                bool knowsName = rec.Identity == IdentityGiven.RealName;
                 if (c.isEnforcer && c.isOnDuty)
                 {
                     // Suspicion alone sends an on-duty enforcer after the player, even when the
                     // player is not wanted.
-                    if (rec.Suspicious || (nowWanted && (saw || Random.value < hearChance)))
+                    if (rec.Suspicious || (nowWanted && (knowsName || Random.value < hearChance)))
                     {
                         Identified(c, rec.Suspicious ? "recuerda que huiste de enseñarle los papeles" :
-                            saw ? "te conoce por tu nombre" : "te reconoce por la descripción");
+                            knowsName ? "te conoce por tu nombre" : "te reconoce por la descripción");
                         c.ai.SetPersue(Player.Instance, false, 1, true, EnforcerResponseRange);
                         // Returning here means at most one enforcer reacts per tick.
                         return;
                     }
                 }
-                else if (rec.Suspicious || (nowWanted && saw && rec.Trust < CitizenCallMaxTrust))
+                else if (rec.Suspicious || (nowWanted && knowsName && rec.Trust < CitizenCallMaxTrust))
                 {
                     if (Random.value < CitizenCallChance) { CallPolice(c); return; }
                 }
