@@ -394,7 +394,7 @@ namespace SodRelaciones
             EnsurePresets();
             key = Texts.PickKey(key);
             cit.speechController.Speak(
-                "sodrel", key, false, false, false, 0f, false, default(Color),
+                Texts.Dictionary, key, false, false, false, 0f, false, default(Color),
                 null, endsDialog, false, null,
                 endsDialog ? _refuse : null, null, Player.Instance.interactable, null);
         }
@@ -417,7 +417,7 @@ namespace SodRelaciones
             // The counter cycles through dyn0 to dyn7, so the ninth call writes its text into dyn0
             // again.
             string key = "dyn" + ((_dynCounter++) % 8);
-            StringsPatch.Inject("sodrel", key, text);
+            StringsPatch.Inject(Texts.Dictionary, key, text);
             Say(cit, key, endsDialog);
         }
 
@@ -1047,7 +1047,7 @@ namespace SodRelaciones
             rec.AliasName = null;
             RelationState.AddTrust(cit, -0.5f, "ha detectado el DNI falso de " + alias.Name);
             // A forgery fine of 1000, filed at once.
-            Reports.FileNow(cit, "forgery", 1000, true);
+            Reports.FileNow(cit, "forgery", Reports.ForgeryFine, true);
 
             Say(cit, IsOnDutyPolice(cit) ? "docs_fake_police" : "docs_fake_detected", true);
             Notify(string.Format(Texts.Get("msg_forgery"), cit.GetCitizenName(), alias.Name));
@@ -1152,7 +1152,7 @@ namespace SodRelaciones
             Reports.ReportPastCrimes(cit);
 
             // On-duty police also file an obstruction fine of 200.
-            if (IsOnDutyPolice(cit)) Reports.FileNow(cit, "obstruction", 200, false);
+            if (IsOnDutyPolice(cit)) Reports.FileNow(cit, "obstruction", Reports.ObstructionFine, false);
         }
 
         /// <summary>
@@ -1230,7 +1230,7 @@ namespace SodRelaciones
             // Three alias slots, with msgIDs ending in 0, 1 and 2 and rankings 1009 down to 1007.
             // AliasSlot reads the digit back, and only slots below Aliases.Usable().Count are
             // shown.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Aliases.MaxOffered; i++)
                 _aliases.Add(MakePreset(template, "SodRel_IdAlias" + i, MsgAliasPrefix + i, 1009 - i));
             _refuse = MakePreset(template, "SodRel_IdRefuse", MsgRefuse, 1005);
             _showRealId = MakePreset(template, "SodRel_DocReal", MsgShowRealId, 1004);

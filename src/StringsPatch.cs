@@ -20,7 +20,7 @@ static class StringsPatch
       // text.
       dict[kv.Key.ToLower()] = ds;
     }
-    Strings.stringTable["sodrel"] = dict;
+    Strings.stringTable[Texts.Dictionary] = dict;
     Inject("ui.interaction", "SodRel_FinesForm", Texts.Get("action_fines_form"));
     Inject("ui.popups", "sodrel_fines_title", Texts.Get("form_title"));
     Plugin.Debug("Textos inyectados (" + Game.Instance?.language + ")");
