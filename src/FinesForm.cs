@@ -1,8 +1,5 @@
 using Il2CppSystem.Collections.Generic;
 using System.Linq;
-using Logger = BepInEx.Logging.Logger;
-using Object = Il2CppSystem.Object;
-using Object2 = UnityEngine.Object;
 
 namespace SodRelaciones;
 

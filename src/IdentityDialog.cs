@@ -404,9 +404,7 @@ namespace SodRelaciones
         /// </summary>
         private static void SayFormatted(Citizen cit, string key, bool endsDialog, params object[] args)
         {
-            string template = Texts.Variant(key);
-            string text = string.Format(template, args);
-            SayText(cit, text, endsDialog);
+            SayText(cit, string.Format(Texts.Variant(key), args), endsDialog);
         }
 
         /// <summary>

@@ -129,9 +129,7 @@ namespace SodRelaciones
 
         private static void LogCreated(Mail m, Human from, Human to)
         {
-            string subject = m.Subject;
-            string body = m.Body;
-            Plugin.Debug($"Correo de {from.GetCitizenName()} a {to.GetCitizenName()}: «{subject}» {body.Replace("\n", " ")}");
+            Plugin.Debug($"Correo de {from.GetCitizenName()} a {to.GetCitizenName()}: «{m.Subject}» {m.Body.Replace("\n", " ")}");
         }
 
         // ---- DDS construction ---------------------------------------------

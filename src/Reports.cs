@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 
 namespace SodRelaciones;
@@ -63,7 +64,7 @@ public static class Reports
     /// In-game: crime list as readable text.
     /// </summary>
     public static string CrimeList(IEnumerable<StatusController.CrimeType> crimes)
-        => string.Join(", ", System.Linq.Enumerable.Select(crimes, c => Texts.Get(CrimeKey(c))));
+        => string.Join(", ", crimes.Select(c => Texts.Get(CrimeKey(c))));
 
     /// <summary>
     /// In-game: the Texts key of each game crime.
@@ -85,9 +86,8 @@ public static class Reports
     {
         // Game crimes are looked up by CrimeKey and added ones under "crime_" plus the name, so
         // ExtraCrimes must not be null.
-        IEnumerable<string> items = System.Linq.Enumerable.Concat(
-            System.Linq.Enumerable.Select(r.Crimes, c => Texts.Get(CrimeKey(c))),
-            System.Linq.Enumerable.Select(r.ExtraCrimes, k => Texts.Get("crime_" + k)));
+        IEnumerable<string> items = r.Crimes.Select(c => Texts.Get(CrimeKey(c)))
+            .Concat(r.ExtraCrimes.Select(k => Texts.Get("crime_" + k)));
         return string.Join(", ", items);
     }
 
@@ -198,7 +198,7 @@ public static class Reports
         r.Surcharged = heavy;
         // Example with a multiplier of 1.5: Robbery plus Murder with 200 stolen is 150 + 400 + 200
         // + 100 = 850.
-        r.Fine = System.Linq.Enumerable.Sum(crimes, BaseFine) + stolenValue + (heavy ? Surcharge(stolenValue) : 0);
+        r.Fine = crimes.Sum(BaseFine) + stolenValue + (heavy ? Surcharge(stolenValue) : 0);
     }
 
     /// <summary>
@@ -214,7 +214,7 @@ public static class Reports
             if (r.Filed || r.Cancelled || r.AddressId < 0) continue;
             var current = CrimesAt(r.AddressId, out var stolen);
             // Union keeps the old crimes first and drops duplicates, so it can only add.
-            var merged = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Union(r.Crimes, current));
+            var merged = r.Crimes.Union(current).ToList();
             // CrimesAt already re-counts the earlier robbery fines, so summing would count them
             // twice. Max also keeps the old amount if those fines are gone.
             var total = System.Math.Max(stolen, r.StolenValue);
@@ -352,10 +352,10 @@ public static class Reports
         var now = SessionData.Instance.gameTime;
         if (++_heartbeat % 30 == 0)
         {
-            var pending = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(RelationState.Reports, r => !r.Filed && !r.Cancelled));
+            var pending = RelationState.Reports.Where(r => !r.Filed && !r.Cancelled).ToList();
             if (pending.Count > 0)
                 Plugin.Debug($"Seguimiento: hora de juego {now:0.00}, {pending.Count} denuncia(s) por presentar, " +
-                          $"la próxima a las {System.Linq.Enumerable.Min(pending, r => r.FileAt):0.00}");
+                          $"la próxima a las {pending.Min(r => r.FileAt):0.00}");
         }
 
         foreach (var report in RelationState.Reports)
