@@ -130,7 +130,7 @@ public static class Aliases
 
     /// <summary>
     /// [depuración] Muestra, una vez por partida, dónde está el mercado negro de esta ciudad:
-    /// edificio, calle, planta y contraseña. Solo si "Informes en el log" está activado.
+    /// edificio, calle, planta y contraseña. Solo si "LogDetallado" está activado.
     /// </summary>
     public static void LogTraderLocation()
     {

@@ -115,7 +115,7 @@ public static class DebugPanel
         return h != null && !h.isPlayer ? h : null;
     }
 
-    /// <summary>Se llama cada fotograma desde Plugin.Update().</summary>
+    /// <summary>Se llama cinco veces por segundo desde ReportTicker.Update().</summary>
     public static void Refresh()
     {
         if (!Plugin.DebugPanel.Value || SessionData.Instance == null || !SessionData.Instance.startedGame)

@@ -148,7 +148,7 @@ public static class RelationState
 
     /// <summary>
     /// Registra un ciudadano la primera vez que se le ve
-    /// In-game: registers a citizen the first time they're seen.
+    /// Registers a citizen the first time they're seen.
     /// </summary>
     public static CitizenRecord Get(Human human)
     {
@@ -179,7 +179,7 @@ public static class RelationState
     /// <summary>
     /// La confianza inicial depende de la personalidad, con una pequeña variación particular de
     /// cada ciudadano que puede empujarlo a cualquiera de los dos lados ligeramente.
-    /// In-game: initial trust depends on personality, with a small per-citizen offset that can
+    /// Initial trust depends on personality, with a small per-citizen offset that can
     /// nudge them either way slightly.
     /// </summary>
     private static float InitialTrust(Human human)
@@ -212,7 +212,7 @@ public static class RelationState
 
     /// <summary>
     /// El juego suele añadir su propia extensión a la ranura ya elegida (".sod" o ".sodb").
-    /// In-game: the game usually adds its own extension to the chosen slot (".sod" or ".sodb").
+    /// The game usually adds its own extension to the chosen slot (".sod" or ".sodb").
     /// </summary>
     private static IEnumerable<string> LegacySidecarPaths(string savePath)
     {

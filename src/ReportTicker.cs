@@ -4,7 +4,7 @@ namespace SodRelaciones;
 
 /// <summary>
 /// Procesamiento periódico de las denuncias pendientes
-/// In-game: periodic processing of pending reports.
+/// Periodic processing of pending reports.
 /// </summary>
 public class ReportTicker : MonoBehaviour
 {
@@ -22,14 +22,14 @@ public class ReportTicker : MonoBehaviour
         FinesHud.Animate();
         DebugMenu.Update();
         // F9 (con depuración activada): 5000 de dinero para pruebas
-        // In-game: (with debug enabled): grants 5000 money for testing.
+        // With debug enabled: grants 5000 money for testing.
         if (Plugin.DebugKeys.Value && Input.GetKeyDown(KeyCode.F9) && SessionData.Instance != null && SessionData.Instance.startedGame && GameplayController.Instance != null)
         {
             GameplayController.Instance.AddMoney(5000, true, "Debug");
             Plugin.Debug("Pruebas: +5000 de dinero");
         }
         // Panel de información: el refresco se limita a 5 veces por segundo (no todos los frames)
-        // In-game: info panel: refresh is capped at 5 times per second (not every frame).
+        // Info panel: refresh is capped at 5 times per second (not every frame).
         _panelTimer += Time.unscaledDeltaTime;
         if (_panelTimer >= 0.2f)
         {

@@ -6,16 +6,16 @@ namespace SodRelaciones;
 
 /// <summary>
 /// Presentación de denuncias y gravedad de los delitos
-/// In-game: filing reports and the seriousness of crimes.
+/// Filing reports and the seriousness of crimes.
 /// </summary>
 public static class Reports
 {
     /// <summary>Ventana en la que nuevos delitos se consideran el mismo incidente
-    /// In-game: window in which new crimes count as the same incident.</summary>
+    /// Window in which new crimes count as the same incident.</summary>
     private const float SameIncidentWindow = 2f;
 
     // Cambios de confianza y multas
-    // In-game: trust changes and fines.
+    // Trust changes and fines.
     private const float WitnessTrustLoss = 0.3f;
     /// <summary>
     /// Scaled by how well each acquaintance knows the witness.
@@ -25,7 +25,7 @@ public static class Reports
     /// <summary>
     /// Obstrucción y falsificación no están contempladas como delitos en el juego;
     /// se añaden aquí, con su multa propia.
-    /// In-game: obstruction and forgery aren't crimes in the game; they're added
+    /// Obstruction and forgery aren't crimes in the game; they're added
     /// here, with their own fine.
     /// </summary>
     public const int ObstructionFine = 200;
@@ -33,7 +33,7 @@ public static class Reports
 
     /// <summary>
     /// Gravedad de cada delito.
-    /// In-game: seriousness of each crime.
+    /// Seriousness of each crime.
     /// </summary>
     public static int Severity(StatusController.CrimeType crime) => crime switch
     {
@@ -61,13 +61,13 @@ public static class Reports
     };
 
     /// <summary>
-    /// In-game: crime list as readable text.
+    /// Crime list as readable text.
     /// </summary>
     public static string CrimeList(IEnumerable<StatusController.CrimeType> crimes)
         => string.Join(", ", crimes.Select(c => Texts.Get(CrimeKey(c))));
 
     /// <summary>
-    /// In-game: the Texts key of each game crime.
+    /// The Texts key of each game crime.
     /// </summary>
     private static string CrimeKey(StatusController.CrimeType crime) => crime switch
     {
@@ -80,7 +80,7 @@ public static class Reports
     };
 
     /// <summary>
-    /// In-game: all crimes as readable text — the game's ones first, then the added ones.
+    /// All crimes as readable text — the game's ones first, then the added ones.
     /// </summary>
     public static string Describe(Report r)
     {
@@ -93,7 +93,7 @@ public static class Reports
 
     /// <summary>
     /// Denuncia inmediata (vecino que llama a la policía), registrada ya sin presentar.
-    /// In-game: immediate report (a neighbour calling the police), filed right away but not yet submitted.
+    /// Immediate report (a neighbour calling the police), filed right away but not yet submitted.
     /// </summary>
     public static void FileNow(Human witness, string crimeKey, int fine, bool serious)
     {
@@ -116,7 +116,7 @@ public static class Reports
 
     /// <summary>
     /// Cuando el testigo ya sabe tu nombre, denuncia los delitos que te vio cometer.
-    /// In-game: once the witness knows your name, they report the crimes they saw you commit.
+    /// Once the witness knows your name, they report the crimes they saw you commit.
     /// </summary>
     public static void ReportPastCrimes(Human witness)
     {
@@ -144,7 +144,7 @@ public static class Reports
     /// <summary>
     /// Delitos que te ven cometer ahora mismo (multas activas en la dirección actual más el
     /// allanamiento), con la dirección donde estás.
-    /// In-game: the crimes being witnessed now (active fines at the current address plus
+    /// The crimes being witnessed now (active fines at the current address plus
     /// trespassing), with the address you're at.
     /// </summary>
     private static List<StatusController.CrimeType> CurrentCrimes(out string addressName, out int addressId, out int stolenValue)
@@ -162,7 +162,7 @@ public static class Reports
     /// <summary>
     /// Delitos ya reconocidos (multas activas) en una dirección dada o sin dirección concreta
     /// (-1), y valor robado.
-    /// In-game: already-recognised crimes (active fines) at a given address or without a
+    /// Already-recognised crimes (active fines) at a given address or without a
     /// specific one (-1), and how much was stolen.
     /// </summary>
     private static List<StatusController.CrimeType> CrimesAt(int addressId, out int stolenValue)
@@ -183,7 +183,7 @@ public static class Reports
 
     /// <summary>
     /// Asigna los delitos de una denuncia y recalcula su gravedad y su multa.
-    /// In-game: sets a report's crimes and recalculates its seriousness and fine.
+    /// Sets a report's crimes and recalculates its seriousness and fine.
     /// </summary>
     private static void SetCrimes(Report r, List<StatusController.CrimeType> crimes, int stolenValue)
     {
@@ -204,7 +204,7 @@ public static class Reports
     /// <summary>
     /// Amplía las denuncias aún sin presentar con los delitos reconocidos después en la misma
     /// dirección.
-    /// In-game: widens unsubmitted reports with crimes recognised later at the same address.
+    /// Widens unsubmitted reports with crimes recognised later at the same address.
     /// </summary>
     private static void MergePendingReports()
     {
@@ -228,7 +228,7 @@ public static class Reports
 
     /// <summary>
     /// La multa activa está cubierta por una denuncia en trámite (no hacen falta multas duplicadas).
-    /// In-game: the active fine is covered by a report being processed (no duplicate fines needed).
+    /// The active fine is covered by a report being processed (no duplicate fines needed).
     /// Covered fines are taken off the game's list, so only the others are charged on the spot.
     /// </summary>
     private static bool ActiveFinesCoveredByReport()
@@ -279,11 +279,11 @@ public static class Reports
         SpreadRumour(witness);
 
         // Sin nombre no hay denuncia.
-        // In-game: without a name there's no report.
+        // Without a name there's no report.
         if (rec.Identity != IdentityGiven.RealName)
         {
             // Guarda dirección y delitos por si sabe tu nombre más adelante
-            // In-game: stores address and crimes in case they learn your name later.
+            // Stores address and crimes in case they learn your name later.
             foreach (var c in crimes)
                 if (!rec.SawCrimes.Contains(c)) rec.SawCrimes.Add(c);
             // The crimes accumulate but only the latest address name is kept. No address ID is
@@ -312,7 +312,7 @@ public static class Reports
 
     /// <summary>
     /// El testigo lo cuenta a sus conocidos: cuanto mejor lo conocen, más desconfían de ti.
-    /// In-game: the witness tells their acquaintances: the better they know them, the more
+    /// The witness tells their acquaintances: the better they know them, the more
     /// they distrust you.
     /// </summary>
     internal static void SpreadRumour(Human witness)
@@ -343,7 +343,7 @@ public static class Reports
 
     /// <summary>
     /// Presenta las denuncias cuyo momento ha llegado y aplica el recargo a las que vencen sin pagar.
-    /// In-game: files the reports whose time has come and surcharges those left unpaid past the deadline.
+    /// Files the reports whose time has come and surcharges those left unpaid past the deadline.
     /// </summary>
     public static void Tick()
     {
@@ -452,7 +452,7 @@ public static class Reports
             try
             {
                 // Antes de cobrar las multas en el momento, amplía las denuncias pendientes
-                // In-game: before charging fines on the spot, widens the pending reports.
+                // Before charging fines on the spot, widens the pending reports.
                 MergePendingReports();
                 // The fines that a report already covers leave the list before the game charges.
                 if (ActiveFinesCoveredByReport()) __state = GameplayController.Instance.money;
@@ -466,7 +466,7 @@ public static class Reports
             // What the game charged is for the fines that no report covers; nothing is refunded.
             var spent = __state - GameplayController.Instance.money;
             // No se cobran ahora: se cobran con la denuncia
-            // In-game: they aren't deducted now: they're collected with the report.
+            // They aren't deducted now: they're collected with the report.
             Notify(Texts.Get("msg_fine_deferred"));
             Plugin.Debug($"Multas en el momento cubiertas por una denuncia: se pagarán con ella (cobrado ahora: {spent})");
         }
