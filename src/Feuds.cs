@@ -43,30 +43,30 @@ public static class Feuds
         out NewAddress place)
     {
         person = null; place = null;
-        var l = new System.Collections.Generic.List<string>();
+        var lines = new System.Collections.Generic.List<string>();
         var f = Of(h);
         // Marked as detailed even when the rival can no longer be found, so the details are only
         // offered once.
         if (f != null) { if (f.AId == h.humanID) f.DetailedByA = true; else f.DetailedByB = true; }
-        var e = f != null ? Rival(f, h) : null; if (e == null) return l; person = e;
-        if (f.Kind == "neighbour") place = e.home;
+        var rival = f != null ? Rival(f, h) : null; if (rival == null) return lines; person = rival;
+        if (f.Kind == "neighbour") place = rival.home;
         // Real elapsed days (at least 1) plus an extra 20–199 days. The extra is seeded by the
         // pair's ids, so repeated details give the same figure. For example, 1 + 119 = 120 days
         // reads as 4 months.
         int days = Mathf.Max(1, Mathf.RoundToInt((Now - f.Since) / 24f))
             + new System.Random(f.AId * 31 + f.BId).Next(20, 200);
-        l.Add(string.Format(Texts.Variant("grievance_more_" + f.Cause), e.GetCitizenName(), Months(days)));
+        lines.Add(string.Format(Texts.Variant("grievance_more_" + f.Cause), rival.GetCitizenName(), Months(days)));
         // Only a rumour this citizen both witnessed and invented. Marking it Told keeps it from
         // being repeated.
         var r = RelationState.Rumours.FirstOrDefault(x => x.WitnessId == h.humanID && x.FabricatedBy == h.humanID && !x.Told);
         if (r != null && h.TryCast<Citizen>() != null)
         {
             r.Told = true; r.ToldAt = Now;
-            l.Add(Texts.Variant("grievance_more_and") + " " + Gossip.Phrase(r, h));
+            lines.Add(Texts.Variant("grievance_more_and") + " " + Gossip.Phrase(r, h));
         }
-        Plugin.Debug($"Detalles de la enemistad de {h.GetCitizenName()} con {e.GetCitizenName()} ({f.Kind}/{f.Cause})"
+        Plugin.Debug($"Detalles de la enemistad de {h.GetCitizenName()} con {rival.GetCitizenName()} ({f.Kind}/{f.Cause})"
             + (r != null ? ", y suelta su bulo" : ""));
-        return l;
+        return lines;
     }
 
     /// <summary>

@@ -309,7 +309,7 @@ namespace SodRelaciones
             }
         }
 
-        // ---- Reading (InteractionController.PopulateMessagesPanel patch) ---
+        // ---- Reading (Strings.GetTextForComponent patch) ---------------
 
         public static bool TryBody(string msgID, out string body) => _bodies.TryGetValue(msgID, out body);
     }
